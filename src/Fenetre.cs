@@ -359,10 +359,11 @@ internal class Fenetre : Form
     {
         if (jeu != null)
         {
-            // The default managed folder is <system drive>\Jeux\<game name>, with any character
-            // other than letters, digits, '-' or a space taken out of the name.
+            // The default managed folder is <system drive>\Jeux\<game name> (the file-system root
+            // where there is no system drive, as under Mono), with any character other than
+            // letters, digits, '-' or a space taken out of the name.
             string par = string.IsNullOrEmpty(reglages.Jeu)
-                ? Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Jeux", Regex.Replace(Api.Txt(jeu, "nom"), @"[^\w\- ]", ""))
+                ? Path.Combine(Path.GetPathRoot(Path.GetFullPath(Environment.SystemDirectory + Path.DirectorySeparatorChar)), "Jeux", Regex.Replace(Api.Txt(jeu, "nom"), @"[^\w\- ]", ""))
                 : reglages.Jeu;
             using (var ofd = new FolderBrowserDialog {
                 Description = "Dossier d'installation de " + Api.Txt(jeu, "nom") + " (un dossier vide ou une installation existante)",
@@ -576,10 +577,10 @@ internal class Fenetre : Form
                 {
                     string chemin = Api.Txt(f, "chemin").Replace('/', '\\');
                     // Server paths are resolved to an absolute path and must stay under the
-                    // install folder plus a trailing backslash; a "..\" entry, or a sibling folder
+                    // install folder plus a trailing separator; a "..\" entry, or a sibling folder
                     // whose name merely begins with the same text, is refused.
                     string destination = Path.GetFullPath(Path.Combine(racine, chemin));
-                    if (!destination.StartsWith(Path.GetFullPath(racine).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (!destination.StartsWith(Path.GetFullPath(racine).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         throw new Exception("Chemin refusé : " + chemin);
                     Directory.CreateDirectory(Path.GetDirectoryName(destination));
                     // Data is written to a ".part" file beside the target, so the target is

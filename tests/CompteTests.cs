@@ -54,12 +54,12 @@ public class CompteTests
             Outils.Attendre(() => Outils.Visible(f, "ecranPrincipal"));
             jeton = Reglages.Charger().Jeton;
         }
-        using (var f = Outils.Ouvrir(jeton, "arthas"))
+        using (var f = Outils.Ouvrir(new Reglages { Jeton = jeton, Nom = "arthas" }))
         {
             Outils.Attendre(() => Outils.Texte(f, "lblCompte").Contains("1250 points"));
             Assert.False(Outils.Visible(f, "ecranConnexion"));
         }
-        using (var f = Outils.Ouvrir("perime", "arthas"))
+        using (var f = Outils.Ouvrir(new Reglages { Jeton = "perime", Nom = "arthas" }))
         {
             Outils.Attendre(() => Reglages.Charger().Jeton == "");
             Outils.Attendre(() => Outils.Visible(f, "ecranConnexion"));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -38,16 +39,56 @@ internal static class Outils
         Attendre(() => { try { new WebClient().DownloadString(Adresse + "api?action=serveur"); return true; } catch (WebException) { return false; } });
     }
 
-    /// <summary>Enregistre ces réglages, puis ouvre Fenetre et attend la fin de Demarrer.</summary>
-    public static Fenetre Ouvrir(string jeton = "", string nom = "")
+    /// <summary>Enregistre ces réglages, puis ouvre Fenetre comme Main.</summary>
+    public static Fenetre Ouvrir(Reglages r = null)
     {
-        new Reglages { Jeton = jeton, Nom = nom }.Enregistrer();
+        (r ?? new Reglages()).Enregistrer();
         var f = new Fenetre();
         f.Show();
         return f;
     }
 
-    public static Reglages Reglages(Fenetre f) { return Champ<Reglages>(f, "reglages"); }
+    /// <summary>Ouvre Fenetre avec une session d'arthas et ce client, et attend la vérification des fichiers.</summary>
+    public static Fenetre OuvrirConnecte(string client, string jeu = "", bool fenetre = false)
+    {
+        string jeton = Api.Txt(Api.Appel("connexion", null, new Dictionary<string, string> { { "nom", "arthas" }, { "mdp", "frostmourne" } }, null), "jeton");
+        var f = Ouvrir(new Reglages { Jeton = jeton, Nom = "arthas", Client = client, Jeu = jeu, Fenetre = fenetre });
+        Attendre(() => Verifie(f));
+        return f;
+    }
+
+    public static bool Verifie(Fenetre f) { return Texte(f, "lblEtat") != "" && Texte(f, "lblEtat") != "Vérification des fichiers…"; }
+
+    /// <summary>Un client de remplacement : Wow.exe et un patch-frFR-3.MPQ vide.</summary>
+    public static string Client()
+    {
+        string d = Path.Combine(Temp, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(d, "Data", "frFR"));
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Wow.exe"), Path.Combine(d, "Wow.exe"));
+        File.WriteAllText(Path.Combine(d, "Data", "frFR", "patch-frFR-3.MPQ"), "");
+        return d;
+    }
+
+    /// <summary>Répond au prochain dialogue modal (boîte de message ou choix de dossier) quand il s'ouvre.</summary>
+    public static void AuDialogue(Action<Form> reponse)
+    {
+        var minuterie = new System.Windows.Forms.Timer { Interval = 100 };
+        minuterie.Tick += (s, e) => {
+            foreach (Form d in Application.OpenForms)
+                if (d.Modal) { minuterie.Dispose(); reponse(d); return; }
+        };
+        minuterie.Start();
+    }
+
+    /// <summary>Choisit ce dossier dans le dialogue de choix de dossier, puis OK.</summary>
+    public static void ChoisirDossier(string dossier)
+    {
+        AuDialogue(d => {
+            var dialogue = (FolderBrowserDialog)Champ<CommonDialog>(d, "owner");
+            dialogue.SelectedPath = dossier;
+            Champ<Button>(dialogue, "okButton").PerformClick();
+        });
+    }
 
     /// <summary>Fait tourner la boucle de messages jusqu'à ce que la condition soit vraie.</summary>
     public static void Attendre(Func<bool> condition, int secondes = 20)

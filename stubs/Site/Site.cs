@@ -107,7 +107,18 @@ internal static class Site
                 autorises.Remove(etat);
                 return D("pret", true, "jeton", jeton, "nom", jetons[jeton]);
             case "manifeste":
-                return D();
+                var m = D("fichiers", Fichiers("patchs"));
+                if (File.Exists(Path.Combine(donnees, "jeu.txt")))
+                {
+                    var j = Cles(Path.Combine(donnees, "jeu.txt"));
+                    var fichiers = Fichiers("jeu");
+                    long taille = 0;
+                    foreach (Dictionary<string, object> f in fichiers) taille += (long)f["taille"];
+                    m["jeu"] = D("nom", j["nom"], "version", j["version"], "executable", j["executable"], "taille", taille, "fichiers", fichiers);
+                }
+                string launcher = Path.Combine(donnees, "launcher", "Launcher.exe");
+                if (File.Exists(launcher)) m["launcher"] = D("version", AssemblyName.GetAssemblyName(launcher).Version.ToString(), "url", adresse + "fichiers/launcher/Launcher.exe", "sha256", Sha256(launcher));
+                return m;
         }
         return D("ok", false, "erreur", "Action inconnue.");
     }
@@ -156,8 +167,33 @@ internal static class Site
         return d;
     }
 
+    /// <summary>Le dossier des fichiers de patchs/, jeu (celui que jeu.txt nomme) ou launcher/.</summary>
+    static string Dossier(string cle)
+    {
+        return Path.Combine(donnees, cle == "jeu" ? Cles(Path.Combine(donnees, "jeu.txt"))["dossier"] : cle);
+    }
+
     static string Fichier(string chemin)
     {
-        return Path.Combine(donnees, chemin);
+        int p = chemin.IndexOf('/');
+        return Path.Combine(Dossier(chemin.Substring(0, p)), chemin.Substring(p + 1));
+    }
+
+    /// <summary>Chaque fichier du dossier, avec sa taille, son sha256 et son adresse sur ce site.</summary>
+    static List<object> Fichiers(string cle)
+    {
+        string dossier = Path.GetFullPath(Dossier(cle));
+        var l = new List<object>();
+        foreach (string f in Directory.GetFiles(dossier, "*", SearchOption.AllDirectories))
+        {
+            string chemin = f.Substring(dossier.Length).TrimStart('/', '\\').Replace('\\', '/');
+            l.Add(D("chemin", chemin, "taille", new FileInfo(f).Length, "sha256", Sha256(f), "url", adresse + "fichiers/" + cle + "/" + chemin));
+        }
+        return l;
+    }
+
+    static string Sha256(string f)
+    {
+        using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(f))).Replace("-", "").ToLowerInvariant();
     }
 }
