@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 internal static class Api
 {
     // LAUNCHER_API remplace l'adresse du site, par exemple par le site de remplacement de stubs/.
-    private static readonly string Adresse = Environment.GetEnvironmentVariable("LAUNCHER_API") ?? "https://wow.realm.example/api.php";
+    private static string Adresse { get { return Environment.GetEnvironmentVariable("LAUNCHER_API") ?? "https://wow.realm.example/api.php"; } }
 
     /// <summary>GET sans champs, sinon POST du formulaire ; suite s'ajoute à la requête.</summary>
     public static Dictionary<string, object> Appel(string action, string jeton, Dictionary<string, string> champs, string suite)

@@ -84,8 +84,9 @@ public class JeuTests
             Assert.Equal("set realmlist wow.realm.example\r\n", File.ReadAllText(Path.Combine(client, "Data", "frFR", "realmlist.wtf")));
             Assert.Equal(new[] { "SET realmList \"wow.realm.example\"", "SET gxResolution \"1024x768\"", "SET accountName \"arthas\"", "SET gxWindow \"1\"", "SET gxMaximize \"0\"" },
                 File.ReadAllLines(Path.Combine(client, "WTF", "Config.wtf")));
-            Outils.Attendre(() => File.Exists(Path.Combine(client, "lancement.txt")));
-            Assert.Equal("lancé dans " + client, File.ReadAllText(Path.Combine(client, "lancement.txt")).Trim());
+            string lancement = Path.Combine(client, "lancement.txt");
+            Outils.Attendre(() => File.Exists(lancement) && File.ReadAllText(lancement).EndsWith("\n"));
+            Assert.Equal("lancé dans " + client, File.ReadAllText(lancement).Trim());
         }
     }
 

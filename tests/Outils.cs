@@ -27,16 +27,22 @@ internal static class Outils
             Directory.CreateDirectory(Path.GetDirectoryName(copie));
             File.Copy(f, copie);
         }
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = PortLibre();
         Adresse = "http://127.0.0.1:" + port + "/";
         var site = Process.Start(new ProcessStartInfo("mono", "Site.exe " + port + " \"" + Donnees + "\"") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
         AppDomain.CurrentDomain.DomainUnload += (s, e) => site.Kill();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "config"));
         Environment.SetEnvironmentVariable("LAUNCHER_API", Adresse + "api");
         Attendre(() => { try { new WebClient().DownloadString(Adresse + "api?action=serveur"); return true; } catch (WebException) { return false; } });
+    }
+
+    public static int PortLibre()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     /// <summary>Enregistre ces réglages, puis ouvre Fenetre comme Main.</summary>
