@@ -30,7 +30,7 @@ internal static class Outils
         int port = PortLibre();
         Adresse = "http://127.0.0.1:" + port + "/";
         var site = Process.Start(new ProcessStartInfo("mono", "Site.exe " + port + " \"" + Donnees + "\"") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
-        AppDomain.CurrentDomain.DomainUnload += (s, e) => site.Kill();
+        AppDomain.CurrentDomain.DomainUnload += (s, e) => { site.Kill(); Directory.Delete(Temp, true); };
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "config"));
         Environment.SetEnvironmentVariable("LAUNCHER_API", Adresse + "api");
         Attendre(() => { try { new WebClient().DownloadString(Adresse + "api?action=serveur"); return true; } catch (WebException) { return false; } });
