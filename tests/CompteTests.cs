@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Windows.Forms;
 using Xunit;
@@ -80,13 +80,13 @@ public class CompteTests
             Assert.Equal("Maintenance hebdomadaire", Outils.Champ<Label>(carrousel, "lblTitre").Text);
             Assert.Equal("2 / 2", Outils.Champ<Label>(carrousel, "lblPosition").Text);
         }
-        System.IO.File.WriteAllText(System.IO.Path.Combine(Outils.Donnees, "serveur.txt"), "en_ligne=0\njoueurs=0\n");
+        File.WriteAllText(Path.Combine(Outils.Donnees, "serveur.txt"), "en_ligne=0\njoueurs=0\n");
         try
         {
             using (var f = Connecter("jaina", "kultiras"))
                 Outils.Attendre(() => Outils.Texte(f, "lblServeur") == "● cylevo-wotlk : hors ligne");
         }
-        finally { System.IO.File.WriteAllText(System.IO.Path.Combine(Outils.Donnees, "serveur.txt"), "en_ligne=1\njoueurs=42\n"); }
+        finally { File.WriteAllText(Path.Combine(Outils.Donnees, "serveur.txt"), "en_ligne=1\njoueurs=42\n"); }
     }
 
     [Fact]

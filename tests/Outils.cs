@@ -55,10 +55,10 @@ internal static class Outils
     }
 
     /// <summary>Ouvre Fenetre avec une session d'arthas et ce client, et attend la vérification des fichiers.</summary>
-    public static Fenetre OuvrirConnecte(string client, string jeu = "", bool fenetre = false)
+    public static Fenetre OuvrirConnecte(string client)
     {
         string jeton = Api.Txt(Api.Appel("connexion", null, new Dictionary<string, string> { { "nom", "arthas" }, { "mdp", "frostmourne" } }, null), "jeton");
-        var f = Ouvrir(new Reglages { Jeton = jeton, Nom = "arthas", Client = client, Jeu = jeu, Fenetre = fenetre });
+        var f = Ouvrir(new Reglages { Jeton = jeton, Nom = "arthas", Client = client });
         Attendre(() => Verifie(f));
         return f;
     }
