@@ -159,9 +159,16 @@ internal class Fenetre : Form
         btnConnexion.Text = "Connexion…";
         lblErreur.Visible = false;
         Fond(() => {
-            var d = Api.Appel("connexion", null, new Dictionary<string, string> {
-                { "nom", nom }, { "mdp", mdp }, { "appareil", "Launcher (" + Environment.MachineName + ")" }
-            }, null);
+            Dictionary<string, object> d;
+            // A request that fails (site unreachable, timeout) is shown like a refusal, so the
+            // buttons come back and the user can try again.
+            try
+            {
+                d = Api.Appel("connexion", null, new Dictionary<string, string> {
+                    { "nom", nom }, { "mdp", mdp }, { "appareil", "Launcher (" + Environment.MachineName + ")" }
+                }, null);
+            }
+            catch (Exception ex) { d = new Dictionary<string, object> { { "erreur", ex.Message } }; }
             Ui(() => {
                 btnConnexion.Enabled = btnDiscord.Enabled = true;
                 btnConnexion.Text = "Se connecter";
@@ -722,10 +729,11 @@ internal class Fenetre : Form
 
             string bat = Path.Combine(Path.GetTempPath(), "brisarix-maj.cmd");
             // The script waits about two seconds (ping -n 3) so this process can exit and release
-            // its exe, then swaps in the new file, restarts it and deletes itself.
+            // its exe, then swaps in the new file, restarts it and deletes itself. It is written in
+            // the OEM code page, which cmd reads, so an accented path stays intact.
             File.WriteAllText(bat,
                 "@echo off\r\nping -n 3 127.0.0.1 >nul\r\nmove /y \"" + nouveau + "\" \"" + courant + "\" >nul\r\n" +
-                "start \"\" \"" + courant + "\"\r\ndel \"%~f0\"\r\n", Encoding.Default);
+                "start \"\" \"" + courant + "\"\r\ndel \"%~f0\"\r\n", Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
             Ui(() => {
                 if (MessageBox.Show(this, "Une nouvelle version du launcher (" + distante + ") est prête. Redémarrer maintenant ?", "cylevo-wotlk", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 {

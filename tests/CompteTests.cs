@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Windows.Forms;
@@ -16,7 +17,7 @@ public class CompteTests
     }
 
     [Fact]
-    public void ConnexionEnregistreLeJetonEtUnMauvaisMotDePasseMontreLErreurDuSite()
+    public void ConnexionEnregistreLeJetonUnMauvaisMotDePasseMontreLErreurEtUnSiteInjoignableRendLesBoutons()
     {
         using (var f = Connecter("arthas", "frostmourne"))
         {
@@ -29,6 +30,13 @@ public class CompteTests
             Outils.Attendre(() => Outils.Texte(f, "lblErreur") == "Nom de compte ou mot de passe incorrect.");
             Assert.False(Outils.Visible(f, "ecranPrincipal"));
         }
+        Environment.SetEnvironmentVariable("LAUNCHER_API", "http://127.0.0.1:" + Outils.PortLibre() + "/api");
+        try
+        {
+            using (var f = Connecter("arthas", "frostmourne"))
+                Outils.Attendre(() => Outils.Champ<Bouton>(f, "btnConnexion").Enabled && Outils.Texte(f, "btnConnexion") == "Se connecter");
+        }
+        finally { Environment.SetEnvironmentVariable("LAUNCHER_API", Outils.Adresse + "api"); }
     }
 
     [Fact]
