@@ -369,30 +369,30 @@ internal class Fenetre : Form
             // The default managed folder is <system drive>\Jeux\<game name> (the file-system root
             // where there is no system drive, as under Mono), with any character other than
             // letters, digits, '-' or a space taken out of the name.
-            string par = string.IsNullOrEmpty(reglages.Jeu)
+            string parDefaut = string.IsNullOrEmpty(reglages.Jeu)
                 ? Path.Combine(Path.GetPathRoot(Path.GetFullPath(Environment.SystemDirectory + Path.DirectorySeparatorChar)), "Jeux", Regex.Replace(Api.Txt(jeu, "nom"), @"[^\w\- ]", ""))
                 : reglages.Jeu;
-            using (var ofd = new FolderBrowserDialog {
+            using (var dialogue = new FolderBrowserDialog {
                 Description = "Dossier d'installation de " + Api.Txt(jeu, "nom") + " (un dossier vide ou une installation existante)",
-                SelectedPath = Directory.Exists(par) ? par : "", ShowNewFolderButton = true
+                SelectedPath = Directory.Exists(parDefaut) ? parDefaut : "", ShowNewFolderButton = true
             })
             {
-                if (ofd.ShowDialog(this) != DialogResult.OK) return;
-                reglages.Jeu = ofd.SelectedPath;
+                if (dialogue.ShowDialog(this) != DialogResult.OK) return;
+                reglages.Jeu = dialogue.SelectedPath;
                 reglages.Enregistrer();
             }
             MajClient();
             VerifierFichiers();
             return;
         }
-        using (var ofd = new FolderBrowserDialog
+        using (var dialogue = new FolderBrowserDialog
         {
             Description = "Dossier de World of Warcraft 3.3.5a (celui qui contient Wow.exe)",
             SelectedPath = reglages.Client
         })
         {
-            if (ofd.ShowDialog(this) != DialogResult.OK) return;
-            string d = ofd.SelectedPath;
+            if (dialogue.ShowDialog(this) != DialogResult.OK) return;
+            string d = dialogue.SelectedPath;
             if (!File.Exists(Path.Combine(d, "Wow.exe"))) { Erreur("Wow.exe est introuvable dans ce dossier."); return; }
             if (LangueClient(d) == null) { Erreur("Client WoW 3.3.5a non reconnu (aucun Data\\<langue>\\patch-<langue>-3.MPQ)."); return; }
             reglages.Client = d;
@@ -560,12 +560,12 @@ internal class Fenetre : Form
         try
         {
             Directory.CreateDirectory(racine);
-            var dlecteur = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(racine)));
+            var lecteur = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(racine)));
             // A 100 MB margin is added on top of the total download size. For example, 2 GB of
             // files needs about 2.1 GB free.
-            if (dlecteur.AvailableFreeSpace < total + 100L * 1024 * 1024)
+            if (lecteur.AvailableFreeSpace < total + 100L * 1024 * 1024)
             {
-                Etat("Espace disque insuffisant : " + Mo(total) + " nécessaires sur " + dlecteur.Name + ".", C.Rouge);
+                Etat("Espace disque insuffisant : " + Mo(total) + " nécessaires sur " + lecteur.Name + ".", C.Rouge);
                 return;
             }
         }
