@@ -623,7 +623,7 @@ internal class Fenetre : Form
                                     // The bar runs from 0 to 1000. For example, 300 MB of 1.2 GB
                                     // gives 250. The Min call caps the value when the server sends
                                     // more than the manifest announced.
-                                    barre.Value = (int)Math.Min(1000, fait2 * 1000 / Math.Max(1, total));
+                                    barre.Value = (int)Math.Min(barre.Maximum, fait2 * barre.Maximum / Math.Max(1, total));
                                     Etat("Téléchargement… " + Mo(fait2) + " / " + Mo(total) + "  ·  " + Mo((long)vit) + "/s", C.TexteDoux);
                                 });
                             }
