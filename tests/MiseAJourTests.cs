@@ -16,7 +16,7 @@ public class MiseAJourTests
     /// <summary>Démarre Fenetre contre un site qui n'annonce que ce launcher ; rend le nombre de téléchargements.</summary>
     static int Demarrer(string version, string sha256, byte[] build, bool question)
     {
-        string site = Outils.Adresse, adresse = "http://127.0.0.1:" + Outils.PortLibre() + "/";
+        string adresse = "http://127.0.0.1:" + Outils.PortLibre() + "/";
         int manifestes = 0, telechargements = 0;
         var http = new HttpListener();
         http.Prefixes.Add(adresse);
@@ -47,7 +47,7 @@ public class MiseAJourTests
                 Thread.Sleep(1000);
             }
         }
-        finally { http.Stop(); Environment.SetEnvironmentVariable("LAUNCHER_API", site + "api"); }
+        finally { http.Stop(); Environment.SetEnvironmentVariable("LAUNCHER_API", Outils.Adresse + "api"); }
         return telechargements;
     }
 
@@ -62,9 +62,9 @@ public class MiseAJourTests
         {
             Assert.Equal(1, Demarrer("1.0.1", sha256, build, true));
             Assert.Equal(build, File.ReadAllBytes(Nouveau));
-            string lignes = File.ReadAllText(script);
-            Assert.Contains("move /y \"" + Nouveau + "\" \"" + Courant + "\"", lignes);
-            Assert.Contains("start \"\" \"" + Courant + "\"", lignes);
+            string texte = File.ReadAllText(script);
+            Assert.Contains("move /y \"" + Nouveau + "\" \"" + Courant + "\"", texte);
+            Assert.Contains("start \"\" \"" + Courant + "\"", texte);
             File.Delete(Nouveau);
 
             Assert.Equal(1, Demarrer("2.0", "0000", build, false));

@@ -90,7 +90,7 @@ internal static class Outils
     public static void ChoisirDossier(string dossier)
     {
         AuDialogue(d => {
-            var dialogue = (FolderBrowserDialog)Champ<CommonDialog>(d, "owner");
+            var dialogue = Champ<FolderBrowserDialog>(d, "owner");
             dialogue.SelectedPath = dossier;
             Champ<Button>(dialogue, "okButton").PerformClick();
         });
