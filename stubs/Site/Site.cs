@@ -134,7 +134,11 @@ internal static class Site
         {
             string[] compte = Compte(2, nom);
             // Au premier passage, le compte de jeu est créé, sans mot de passe, au nom Discord.
-            if (compte == null) File.AppendAllText(Path.Combine(donnees, "comptes.txt"), (compte = new[] { nom, "", nom, "0" })[0] + ";;" + nom + ";0\n");
+            if (compte == null)
+            {
+                compte = new[] { nom, "", nom, "0" };
+                File.AppendAllText(Path.Combine(donnees, "comptes.txt"), string.Join(";", compte) + "\n");
+            }
             autorises[champs["launcher"]] = NouveauJeton(compte[0]);
         }
         return "<p>Connexion autorisée : revenez au launcher.</p>";
