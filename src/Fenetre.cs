@@ -118,8 +118,7 @@ internal class Fenetre : Form
     private void ConstruireConnexion()
     {
         ecranConnexion = new Panel { Dock = DockStyle.Fill, BackColor = C.Fond };
-        var carte = new Panel { Size = new Size(400, 470), BackColor = C.Panneau };
-        carte.Location = new Point(340, 73);
+        var carte = new Panel { Size = new Size(400, 470), Location = new Point(340, 73), BackColor = C.Panneau };
         carte.Controls.Add(new Label { Text = "Connexion", Font = C.Gras(20f), ForeColor = C.Texte, Location = new Point(38, 30), AutoSize = true });
         carte.Controls.Add(new Label { Text = "Utilisez votre compte de jeu cylevo-wotlk.", ForeColor = C.TexteDoux, Location = new Point(40, 72), AutoSize = true });
 
