@@ -679,10 +679,9 @@ internal class Fenetre : Form
                 var lignes = new List<string>(File.Exists(cfg) ? File.ReadAllLines(cfg) : new string[0]);
                 Dictionary<string, string> reglagesCfg = new Dictionary<string, string>
                 {
-                    { "realmList", "wow.realm.example" }, { "accountName", reglages.Nom }
+                    { "realmList", "wow.realm.example" }, { "accountName", reglages.Nom },
+                    { "gxWindow", reglages.Fenetre ? "1" : "0" }, { "gxMaximize", "0" }
                 };
-                reglagesCfg["gxWindow"] = reglages.Fenetre ? "1" : "0";
-                reglagesCfg["gxMaximize"] = "0";
                 foreach (var kv in reglagesCfg)
                 {
                     // Double quotes are removed from values so that a quote cannot end the quoted
